@@ -284,18 +284,6 @@ namespace Modest.GuardedCommands
 			return new VariableReference(this.Use(this.Next("name", "an expression")), token.Location);
 		}
 
-		private sealed class Token
-		{
-			public Token(string kind, string text, DocumentLocation location)
-			{
-				this.Kind = kind;
-				this.Text = text;
-				this.Location = location;
-			}
-
-			public string Kind { get; private set; }
-			public string Text { get; private set; }
-			public DocumentLocation Location { get; private set; }
-		}
+		private sealed record Token(string Kind, string Text, DocumentLocation Location);
 	}
 }

@@ -24,60 +24,15 @@ namespace Modest.Automaton
 		}
 	}
 
-	public sealed class Assignment
+	public sealed record Assignment(VariableSymbol Variable, Expression Value, DocumentLocation Location);
+
+	public sealed record Branch(double Probability, Assignment[] Assignments);
+
+	/// <param name="Rate">The total rate of a Markovian edge; NaN for an interactive one.</param>
+	public sealed record Edge(JumpLabel Label, Expression Guard, double Rate, Branch[] Branches);
+
+	public sealed record Synchronisation(JumpLabel Label, Edge[] Edges)
 	{
-		public Assignment(VariableSymbol variable, Expression value, DocumentLocation location)
-		{
-			this.Variable = variable;
-			this.Value = value;
-			this.Location = location;
-		}
-
-		public VariableSymbol Variable { get; private set; }
-		public Expression Value { get; private set; }
-		public DocumentLocation Location { get; private set; }
-	}
-
-	public sealed class Branch
-	{
-		public Branch(double probability, Assignment[] assignments)
-		{
-			this.Probability = probability;
-			this.Assignments = assignments;
-		}
-
-		public double Probability { get; private set; }
-		public Assignment[] Assignments { get; private set; }
-	}
-
-	public sealed class Edge
-	{
-		/// <param name="rate">The total rate of a Markovian edge; NaN for an interactive one.</param>
-		public Edge(JumpLabel label, Expression guard, double rate, Branch[] branches)
-		{
-			this.Label = label;
-			this.Guard = guard;
-			this.Rate = rate;
-			this.Branches = branches;
-		}
-
-		public JumpLabel Label { get; private set; }
-		public Expression Guard { get; private set; }
-		public double Rate { get; private set; }
-		public Branch[] Branches { get; private set; }
-	}
-
-	public sealed class Synchronisation
-	{
-		public Synchronisation(JumpLabel label, Edge[] edges)
-		{
-			this.Label = label;
-			this.Edges = edges;
-		}
-
-		public JumpLabel Label { get; private set; }
-		public Edge[] Edges { get; private set; }
-
 		public IEnumerable<Branch> GetBranches()
 		{
 			IEnumerable<Branch> branches = new[] { new Branch(1.0, new Assignment[0]) };
@@ -88,23 +43,7 @@ namespace Modest.Automaton
 		}
 	}
 
-	public sealed class Property
-	{
-		public Property(string name, DocumentLocation location, bool maximise, bool globally, Expression stateExpression)
-		{
-			this.Name = name;
-			this.Location = location;
-			this.Maximise = maximise;
-			this.Globally = globally;
-			this.StateExpression = stateExpression;
-		}
-
-		public string Name { get; private set; }
-		public DocumentLocation Location { get; private set; }
-		public bool Maximise { get; private set; }
-		public bool Globally { get; private set; }
-		public Expression StateExpression { get; private set; }
-	}
+	public sealed record Property(string Name, DocumentLocation Location, bool Maximise, bool Globally, Expression StateExpression);
 
 	public sealed class AutomataNetwork
 	{
@@ -147,17 +86,7 @@ namespace Modest.Automaton
 		}
 	}
 
-	public sealed class NSHAModel : IModel
-	{
-		public NSHAModel(string originalDocument, AutomataNetwork automataNetwork)
-		{
-			this.OriginalDocument = originalDocument;
-			this.AutomataNetwork = automataNetwork;
-		}
-
-		public string OriginalDocument { get; private set; }
-		public AutomataNetwork AutomataNetwork { get; private set; }
-	}
+	public sealed record NSHAModel(string OriginalDocument, AutomataNetwork AutomataNetwork) : IModel;
 
 	[Component("44BFD4AE-505E-4C93-AB6C-F74C6301C1E7", "flatten")]
 	public sealed class FlattenTransformation : ITransformation

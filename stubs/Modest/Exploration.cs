@@ -27,19 +27,7 @@ namespace Modest.Exploration
 		None
 	}
 
-	public sealed class ExplorationConfiguration
-	{
-		public ExplorationConfiguration(ExplorationSamplingType samplingType, ExplorationTimeType timeType, ExplorationRewardType rewardType)
-		{
-			this.SamplingType = samplingType;
-			this.TimeType = timeType;
-			this.RewardType = rewardType;
-		}
-
-		public ExplorationSamplingType SamplingType { get; private set; }
-		public ExplorationTimeType TimeType { get; private set; }
-		public ExplorationRewardType RewardType { get; private set; }
-	}
+	public sealed record ExplorationConfiguration(ExplorationSamplingType SamplingType, ExplorationTimeType TimeType, ExplorationRewardType RewardType);
 }
 
 namespace Modest.Exploration.Compiled
@@ -123,19 +111,7 @@ namespace Modest.Exploration.Compiled
 		}
 	}
 
-	public sealed class NetworkGenericMethod
-	{
-		public NetworkGenericMethod(MethodInfo method, object target, object[] arguments)
-		{
-			this.Method = method;
-			this.Target = target;
-			this.Arguments = arguments;
-		}
-
-		public MethodInfo Method { get; private set; }
-		public object Target { get; private set; }
-		public object[] Arguments { get; private set; }
-	}
+	public sealed record NetworkGenericMethod(MethodInfo Method, object Target, object[] Arguments);
 
 	public static class NetworkCompilerHelper
 	{

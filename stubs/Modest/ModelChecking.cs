@@ -11,26 +11,9 @@ namespace Modest.ModelChecking
 		PMax
 	}
 
-	public abstract class ReachabilityProperty
-	{
-		protected ReachabilityProperty(Expression stateProperty)
-		{
-			this.StateProperty = stateProperty;
-		}
+	public abstract record ReachabilityProperty(Expression StateProperty);
 
-		public Expression StateProperty { get; private set; }
-	}
-
-	public sealed class ReachabilityQuery : ReachabilityProperty
-	{
-		public ReachabilityQuery(ReachabilityQueryType queryType, Expression stateProperty)
-			: base(stateProperty)
-		{
-			this.QueryType = queryType;
-		}
-
-		public ReachabilityQueryType QueryType { get; private set; }
-	}
+	public sealed record ReachabilityQuery(ReachabilityQueryType QueryType, Expression StateProperty) : ReachabilityProperty(StateProperty);
 
 	public static class ReachabilityPropertyClassification
 	{
@@ -60,19 +43,8 @@ namespace Modest.ModelChecking
 		}
 	}
 
-	public sealed class Partition
+	public sealed record Partition(Partition.State[] States, Partition.Transition[] Transitions, Partition.Branch[] Branches)
 	{
-		public Partition(State[] states, Transition[] transitions, Branch[] branches)
-		{
-			this.States = states;
-			this.Transitions = transitions;
-			this.Branches = branches;
-		}
-
-		public State[] States { get; private set; }
-		public Transition[] Transitions { get; private set; }
-		public Branch[] Branches { get; private set; }
-
 		public struct State
 		{
 			public ulong Data;

@@ -279,43 +279,15 @@ namespace Modest.Modularity
 		Warning
 	}
 
-	public sealed class DocumentLocation
+	public sealed record DocumentLocation(string Document, int Line = 0, int Column = 0)
 	{
-		private readonly string document;
-		private readonly int line;
-		private readonly int column;
-
-		public DocumentLocation(string document)
-		{
-			this.document = document;
-		}
-
-		public DocumentLocation(string document, int line, int column)
-			: this(document)
-		{
-			this.line = line;
-			this.column = column;
-		}
-
 		public override string ToString()
 		{
-			return this.line == 0 ? this.document : this.document + ":" + this.line + ":" + this.column;
+			return this.Line == 0 ? this.Document : this.Document + ":" + this.Line + ":" + this.Column;
 		}
 	}
 
-	public sealed class Error
-	{
-		public Error(string code, string message, Severity severity, DocumentLocation location, Guid component)
-		{
-			this.Message = message;
-			this.Severity = severity;
-			this.Location = location;
-		}
-
-		public string Message { get; private set; }
-		public Severity Severity { get; private set; }
-		public DocumentLocation Location { get; private set; }
-	}
+	public sealed record Error(string Code, string Message, Severity Severity, DocumentLocation Location, Guid Component);
 
 	public interface IErrorHandler
 	{
@@ -338,17 +310,7 @@ namespace Modest.Modularity
 		}
 	}
 
-	public sealed class Pair<T1, T2>
-	{
-		public Pair(T1 item1, T2 item2)
-		{
-			this.Item1 = item1;
-			this.Item2 = item2;
-		}
-
-		public T1 Item1 { get; private set; }
-		public T2 Item2 { get; private set; }
-	}
+	public sealed record Pair<T1, T2>(T1 Item1, T2 Item2);
 
 	public static class Pair
 	{
