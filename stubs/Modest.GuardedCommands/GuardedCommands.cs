@@ -212,8 +212,9 @@ namespace Modest.GuardedCommands
 				updates.Add(this.ParseUpdate());
 			} while (this.Accept("+"));
 			this.Expect(";");
-			// Weights are probabilities, or rates in a Markovian command; an omitted one is what is left of 1.
-			double rest = 1 - weights.Where(weight => !double.IsNaN(weight)).Sum();
+			// Weights are probabilities, or rates in a Markovian command; an omitted probability is what is
+			// left of 1, an omitted rate 1.
+			double rest = markovian ? 1 : 1 - weights.Where(weight => !double.IsNaN(weight)).Sum();
 			weights = weights.Select(weight => double.IsNaN(weight) ? rest : weight).ToList();
 			double rate = markovian ? weights.Sum() : double.NaN;
 			return new Edge(label, guard, rate, weights.Select((weight, i) => new Branch(markovian ? weight / rate : weight, updates[i])).ToArray());
