@@ -726,6 +726,7 @@ namespace Modest.Executables.Mcma
 		{
 			private Network<T> network;
 			private Pair<double, JumpLabel>[] transitionData;
+			private readonly object transitionDataLock = new object();
 			private int transitionCount;
 
 			public StateSpaceExplorer(Network<T> network)
@@ -784,7 +785,7 @@ namespace Modest.Executables.Mcma
 
 			private void HandleTransition(int layerIndex, int stateIndex, int transitionIndex, ref T state, Synchronisation sync)
 			{
-				lock (this.transitionData) {
+				lock (this.transitionDataLock) {
 					if (this.transitionData.Length <= transitionIndex) {
 						// Grows to double the length, or to just past the requested index if that
 						// is larger, so a far index is still reachable in one resize.
